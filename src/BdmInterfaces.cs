@@ -27,7 +27,6 @@ namespace RennoLix.RtBaseDm
     using Microsoft.VisualStudio.Debugger.Stepping;
     using Microsoft.VisualStudio.Debugger.Symbols;
     using Microsoft.VisualStudio.Debugger.ThreadProperties;
-    using Microsoft.VisualStudio.Debugger.ViewModel;
     using System.Windows.Forms;
 
     /// <summary>
@@ -116,7 +115,7 @@ namespace RennoLix.RtBaseDm
                 // only when the caller passed the matching flag.
                 //
 
-                if (flags.HasFlag(DkmReadMemoryFlags.ExecutableCodeOnly))
+                if (flags.HasFlag(DkmReadMemoryFlags.ExecutableOnly))
                 {
                     return (int)bytesRead;
                 }
@@ -163,12 +162,12 @@ namespace RennoLix.RtBaseDm
             // Note: UtilReadMemory's return values of RtxConfigData.UTIL_READ_MEMORY_SUCCESS and
             // UTIL_READ_MEMORY_PARTIAL have the same meaning with respect to a call
             // to ReadMemoryString. Note that though UtilReadMemory may have returned UTIL_READ_MEMORY_PARTIAL,
-            // ReadMemoryString should signal a memory error if flags lacks DkmReadMemoryFlags.ExecutableCodeOnly.
+            // ReadMemoryString should signal a memory error if flags lacks DkmReadMemoryFlags.ExecutableOnly.
 
             if ((Status != RtxConfigData.UTIL_READ_MEMORY_SUCCESS) &&
                 (Status != UTIL_READ_MEMORY_PARTIAL) ||
                     ((Status == UTIL_READ_MEMORY_PARTIAL)
-                       && (!flags.HasFlag(DkmReadMemoryFlags.ExecutableCodeOnly))))
+                       && (!flags.HasFlag(DkmReadMemoryFlags.ExecutableOnly))))
             {
                 throw new DkmException((DkmExceptionCode)E_DKM_MEMORY_ACCESS);
             }
@@ -344,7 +343,7 @@ namespace RennoLix.RtBaseDm
             DkmProcess processObject = asyncBreakImmediateWorkItem.Process;
             stoppingEventStart(processObject);
 
-            processObject.OnAsyncBreakComplete(DkmAsyncBreakStatus.Immediate, bdmProcess.ThreadObjectMain);
+            processObject.OnAsyncBreakComplete(DkmAsyncBreakStatus.ImmediateBreak, bdmProcess.ThreadObjectMain);
 
             //
             // Call the stopping event completion routine.
@@ -352,8 +351,8 @@ namespace RennoLix.RtBaseDm
             DkmStoppingEventProcessingNextAction nextAction = processObject.StoppingEventProcessingContinue();
             switch (nextAction)
             {
-                // ResumeNonFrozen undoes the suspension that AsyncBreak applied to each thread.
-                case DkmStoppingEventProcessingNextAction.ResumeNonFrozen:
+                // ResumeTarget undoes the suspension that AsyncBreak applied to each thread.
+                case DkmStoppingEventProcessingNextAction.ResumeTarget:
                     DkmThread[] threads = processObject.GetSystemThreads();
                     foreach (DkmThread t in threads)
                     {
@@ -362,10 +361,10 @@ namespace RennoLix.RtBaseDm
                     }
                     break;
 
-                case DkmStoppingEventProcessingNextAction.ResumeFrozen:
+                case DkmStoppingEventProcessingNextAction.SlipTarget:
                 // Both of these keep the threads suspended and mark the process as frozen.
                 // Continue and terminate then resume threads instead of continuing a debug event.
-                case DkmStoppingEventProcessingNextAction.StayStopped:
+                case DkmStoppingEventProcessingNextAction.EnterStoppedState:
                     RtxProcessDataItem processDataItem = RtxProcessDataItem.GetInstance(processObject);
                     processDataItem.ModifyFrozenBreakFlag(true);
                     break;
@@ -383,7 +382,7 @@ namespace RennoLix.RtBaseDm
 
             stoppingEventStart(processObject);
 
-            processObject.OnAsyncBreakComplete(DkmAsyncBreakStatus.Frozen, processDataItem.BdmProcess.ThreadObjectMain);
+            processObject.OnAsyncBreakComplete(DkmAsyncBreakStatus.FrozenBreak, processDataItem.BdmProcess.ThreadObjectMain);
 
             //
             // Call the stopping event completion routine.
@@ -393,7 +392,7 @@ namespace RennoLix.RtBaseDm
             // threads only through these paths.
             switch (nextAction)
             {
-                case DkmStoppingEventProcessingNextAction.ResumeNonFrozen:
+                case DkmStoppingEventProcessingNextAction.ResumeTarget:
                     DkmThread[] threads = processObject.GetSystemThreads();
                     foreach (DkmThread t in threads)
                     {
@@ -402,8 +401,8 @@ namespace RennoLix.RtBaseDm
                     }
                     break;
 
-                case DkmStoppingEventProcessingNextAction.ResumeFrozen:
-                case DkmStoppingEventProcessingNextAction.StayStopped:
+                case DkmStoppingEventProcessingNextAction.SlipTarget:
+                case DkmStoppingEventProcessingNextAction.EnterStoppedState:
                     processDataItem.ModifyFrozenBreakFlag(true);
                     break;
 
@@ -446,7 +445,7 @@ namespace RennoLix.RtBaseDm
             }
 
             stoppingEventStart(processObject);
-            processObject.OnAsyncBreakComplete(DkmAsyncBreakStatus.Active, threadObject);
+            processObject.OnAsyncBreakComplete(DkmAsyncBreakStatus.ActiveBreak, threadObject);
             stoppingEventComplete(processObject, ref utilDebugEvent);
         }
 
@@ -576,7 +575,7 @@ namespace RennoLix.RtBaseDm
         {
             // Any tag other than an instruction breakpoint is treated as a hardware data
             // breakpoint.
-            if (runtimeBreakpoint.TagValue == DkmRuntimeBreakpoint.Tag.DkmRuntimeInstructionBreakpoint)
+            if (runtimeBreakpoint.TagValue == DkmRuntimeBreakpoint.Tag.InstructionBreakpoint)
             {
                 DkmRuntimeInstructionBreakpoint instrBpObj = runtimeBreakpoint as DkmRuntimeInstructionBreakpoint;
                 disableInstructionBreakpoint(runtimeBreakpoint.Process, instrBpObj);
@@ -617,8 +616,8 @@ namespace RennoLix.RtBaseDm
                 DkmInstructionAddress.Tag tagValue = instrBpObj.InstructionAddress.TagValue;
                 switch (tagValue)
                 {
-                    case DkmInstructionAddress.Tag.DkmCPUInstructionAddress:
-                    case DkmInstructionAddress.Tag.DkmILInstructionAddress:
+                    case DkmInstructionAddress.Tag.NativeAddress:
+                    case DkmInstructionAddress.Tag.ClrAddress:
                         processDataItem.AcquireLock(LockType.Write);
                         try
                         {
@@ -757,7 +756,7 @@ namespace RennoLix.RtBaseDm
 
         public void EnableRuntimeBreakpoint(DkmRuntimeBreakpoint runtimeBreakpoint)
         {
-            if (runtimeBreakpoint.TagValue == DkmRuntimeBreakpoint.Tag.DkmRuntimeInstructionBreakpoint)
+            if (runtimeBreakpoint.TagValue == DkmRuntimeBreakpoint.Tag.InstructionBreakpoint)
             {
                 enableInstructionBreakpoint(runtimeBreakpoint);
             }
@@ -783,8 +782,8 @@ namespace RennoLix.RtBaseDm
             DkmInstructionAddress.Tag tagValue = instrBpObj.InstructionAddress.TagValue;
             switch (tagValue)
             {
-                case DkmInstructionAddress.Tag.DkmCPUInstructionAddress:
-                case DkmInstructionAddress.Tag.DkmILInstructionAddress:
+                case DkmInstructionAddress.Tag.NativeAddress:
+                case DkmInstructionAddress.Tag.ClrAddress:
                     RtxProcessDataItem processDataItem = RtxProcessDataItem.GetInstance(processObject);
                     processDataItem.AcquireLock(LockType.Write);
 
@@ -1357,7 +1356,7 @@ namespace RennoLix.RtBaseDm
             // exception parameters are passed.
             ReadOnlyCollection<UInt64> emptyParamCollection = new ReadOnlyCollection<UInt64>(new List<UInt64>(0));
 
-            DkmExceptionProcessingStage optionFlag = DkmExceptionProcessingStage.Runtime | DkmExceptionProcessingStage.Unhandled;
+            DkmExceptionProcessingStage optionFlag = DkmExceptionProcessingStage.Thrown | DkmExceptionProcessingStage.Unhandled;
 
             DkmWin32ExceptionInformation exceptionObject = DkmWin32ExceptionInformation.Create((DkmRuntimeInstance)runtimeInstance,
                                                                                                threadObject,
@@ -1419,15 +1418,15 @@ namespace RennoLix.RtBaseDm
             // The returned action from the stopping event completion routine.
             DkmStoppingEventProcessingNextAction nextAction = processObject.StoppingEventProcessingContinue();
 
-            // ResumeFrozen leaves the debug event pending, so nothing is continued here.
-            if (nextAction == DkmStoppingEventProcessingNextAction.ResumeFrozen)
+            // SlipTarget leaves the debug event pending, so nothing is continued here.
+            if (nextAction == DkmStoppingEventProcessingNextAction.SlipTarget)
             {
                 return nextAction;
             }
 
-            if (nextAction == DkmStoppingEventProcessingNextAction.ResumeNonFrozen)
+            if (nextAction == DkmStoppingEventProcessingNextAction.ResumeTarget)
             {
-                // Only ResumeNonFrozen continues the native debug event, using the continue status
+                // Only ResumeTarget continues the native debug event, using the continue status
                 // stored in the event.
                 uint Status = NativeMethods.UtilContinueDebugEvent(processDataItem.InstanceKey,
                                                                    utilDebugEvent.processId,
@@ -1442,7 +1441,7 @@ namespace RennoLix.RtBaseDm
                 throw new Win32Exception((int)Status, "RTSS Debugger: stoppingEventComplete: UtilContinueDebugEvent failed");
             }
 
-            if (nextAction == DkmStoppingEventProcessingNextAction.StayStopped)
+            if (nextAction == DkmStoppingEventProcessingNextAction.EnterStoppedState)
             {
                 return nextAction;
             }
@@ -1780,14 +1779,14 @@ namespace RennoLix.RtBaseDm
 
             DkmSystemInformationFlags flags;
 
-            // IsOS64Bit is set only when this process itself is also 64-bit.
+            // Is64Bit is set only when this process itself is also 64-bit.
             if (Environment.Is64BitOperatingSystem && Environment.Is64BitProcess)
             {
-                flags = DkmSystemInformationFlags.IsOS64Bit;
+                flags = DkmSystemInformationFlags.Is64Bit;
             }
             else
             {
-                flags = DkmSystemInformationFlags.None;
+                flags = DkmSystemInformationFlags.Default;
             }  
             
             NativeMethods.DBG_RTSS_CPU_FEATURE rtssCpuFeatures = 0;
@@ -1817,7 +1816,7 @@ namespace RennoLix.RtBaseDm
 
             if (NativeMethods.IsProcessorFeaturePresentHelper(NativeMethods.ProcessorFeature.AMD3DNowInstructionAvailable))
             {
-                features |= DkmProcessorFeatures.ThreeDNow;
+                features |= DkmProcessorFeatures.AMD3DNow;
             }
 
             // AVX is reported only when the OS has XSAVE enabled and the real-time subsystem also
@@ -1841,7 +1840,7 @@ namespace RennoLix.RtBaseDm
             DkmProcess processObject = DkmProcess.Create(request.Connection,
                                                          request.FileName,
                                                          startData.UniqueProcessId,
-                                                         DkmStartMethod.CreateProcess,
+                                                         DkmStartMethod.Launch,
                                                          request.EngineSettings,
                                                          request.DebugLaunchSettings,
                                                          systemInformation,
@@ -2193,9 +2192,9 @@ namespace RennoLix.RtBaseDm
 
             UInt64 timestamp = (UInt64)fileHeader.TimeDateStamp.ToFileTime();
 
-            // Every module is declared to have symbols and source information, whatever the file
+            // Every module is declared as backed by a file whose path is resolved, whatever the file
             // actually holds.
-            DkmModuleFlags flags = DkmModuleFlags.HasSymbols | DkmModuleFlags.HasSourceInformation;
+            DkmModuleFlags flags = DkmModuleFlags.FileBacked | DkmModuleFlags.FileResolved;
 
             RtxProcessDataItem processDataItem = RtxProcessDataItem.GetInstance(bdmProcess.ProcessObject);
 
@@ -2207,13 +2206,13 @@ namespace RennoLix.RtBaseDm
                                            version,
                                            symbolFileId,
                                            flags,
-                                           DkmModuleMemoryLayout.ContiguousAddressSpace,
+                                           DkmModuleMemoryLayout.MemoryPE,
                                            bdmProcess.LoadOrder,
                                            RtxConfigData.LoadContext,
                                            processDataItem.RuntimeInstance,
                                            fileHeader.BaseAddress,
                                            fileHeader.SizeOfImage,
-                                           DkmClrHeaderStatus.None,
+                                           DkmClrHeaderStatus.NativeBinary,
                                            false,
                                            null,
                                            null,
@@ -2371,7 +2370,7 @@ namespace RennoLix.RtBaseDm
         public void RaiseSymbolsLoadedEvent(DkmModuleInstance moduleInstance,
                                             DkmModule module, bool isReload)
         {
-            if (moduleInstance.TagValue != DkmModuleInstance.Tag.DkmNativeModuleInstance)
+            if (moduleInstance.TagValue != DkmModuleInstance.Tag.NativeModuleInstance)
             {
                 throw new ArgumentException("RTSS Debugger: RaiseSymbolsLoadedEvent: Invalid moduleInstance.TagValue");
             }
@@ -2730,7 +2729,7 @@ namespace RennoLix.RtBaseDm
             {
                 var userMessage = DkmUserMessage.Create(theConnection,
                                                         processObject,
-                                                        DkmUserMessageOutputKind.ModalMessageBox, 
+                                                        DkmUserMessageOutputKind.MessageBox, 
                                                         messageText,
                                                         (MessageBoxFlags)ErrorMessageBoxFlags, 
                                                         errorCode);

@@ -50,5 +50,29 @@ namespace RennoLix.RtBaseDm
         /// range.
         /// </summary>
         public static UInt32 RtxBaseDmVersionMinimum = 6;
+
+        // Success values returned by RtBaseDmUtil.dll
+        public const UInt32 UTIL_INIT_SUCCESS = 0;
+        public const UInt32 UTIL_CHECK_DBG_VERSION_SUCCESS = 0;
+        public const UInt32 UTIL_CREATE_DBGD_PROCESS_SUCCESS = 0;
+        public const UInt32 UTIL_DEBUG_ACTIVE_PROCESS_SUCCESS = 0;
+        public const UInt32 UTIL_CONTINUE_DEBUG_EVENT_SUCCESS = 0;
+        public const UInt32 UTIL_READ_MEMORY_SUCCESS = 0;
+        public const UInt32 UTIL_READ_MEM_POINTER_SUCCESS = 0;
+        public const UInt32 UTIL_WRITE_MEMORY_SUCCESS = 0;
+        public const UInt32 UTIL_ENABLE_INSTRUCTION_BP_SUCCESS = 0;
+        public const UInt32 UTIL_RESTORE_ORIGINAL_INSTRUCTION_SUCCESS = 0;
+        public const UInt32 UTIL_SET_TRAP_FLAG_SUCCESS = 0;
+        public const UInt32 UTIL_CLEAR_TRAP_FLAG_SUCCESS = 0;
+        public const UInt32 UTIL_REWIND_RIP_SUCCESS = 0;
+        public const UInt32 UTIL_RESET_RIP_SUCCESS = 0;
+        public const UInt32 UTIL_SET_CONTEXT_SUCCESS = 0;
+        public const UInt32 UTIL_GET_THREAD_PROPERTIES_SUCCESS = 0;
+        public const UInt32 UTIL_GET_RTSS_CPU_FEATURES_SUCCESS = 0;
+
+        // x86 breakpoint instruction
+        public const Byte INT3_INSTRUCTION = 0xCC;
+
+        public const Int32 MAX_PATH = 260;
     }
 }

@@ -502,11 +502,11 @@ namespace RennoLix.RtBaseDm
             {
                 if (m_processorArch == PROCESSOR_ARCHITECTURE_AMD64)
                 {
-                    return DkmProcessorArchitecture.Amd64;
+                    return DkmProcessorArchitecture.PROCESSOR_ARCHITECTURE_AMD64;
                 }
                 else if (m_processorArch == PROCESSOR_ARCHITECTURE_INTEL)
                 {
-                    return DkmProcessorArchitecture.X86;
+                    return DkmProcessorArchitecture.PROCESSOR_ARCHITECTURE_INTEL;
                 }
                 else
                 {
