@@ -55,7 +55,7 @@ enum {
 #define TRAP_FLAG 0x100
 #define AVX_SIZE (16 * 32)
 
-#define MAX_PROCESSES 32
+#define MAX_PROCESSES 256
 #define MAX_THREADS 32
 #define MAX_REGIONS 16
 #define MAX_EVENTS 64
