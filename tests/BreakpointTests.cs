@@ -65,12 +65,12 @@ namespace RtBaseDm.Tests
             t.Bdm.EnableRuntimeBreakpoint(bp);
             Assert.Equal(0u, Target.StubExecuteInt3(t.Pid, main, Lea));
             Target.Expect("breakpoint hit bp" + bp.Number + " thread " + main);
+            Assert.True(t.Stopped());
 
             // Original byte back, instruction pointer on it, trap flag set for the step over it.
             Assert.Equal(0x48, t.ByteAt(Lea));
             Assert.Equal(Lea, t.Register(Target.Rip));
             Assert.Equal(Target.TrapFlag, t.Register(Target.EFlags) & Target.TrapFlag);
-            Assert.True(t.Process.IsStopped());
 
             t.Bdm.ContinueExecution(t.Main);
             Assert.Equal(0u, Target.StubFinishStep(t.Pid, main, Lea + 7));
@@ -99,6 +99,7 @@ namespace RtBaseDm.Tests
             ulong int3 = t.Entry + 4;
             Assert.Equal(0u, Target.StubExecuteInt3(t.Pid, 0, int3));
             Target.Expect("embedded hit 0x" + int3.ToString("X") + " thread " + t.Main.SystemPart.Id);
+            Assert.True(t.Stopped());
             Assert.Equal(0, Target.Count("breakpoint hit"));
             Assert.Equal(int3, t.Register(Target.Rip));
         }
@@ -113,6 +114,7 @@ namespace RtBaseDm.Tests
             Assert.Equal(0u, Target.StubFinishStep(t.Pid, main, Lea));
             Target.Expect("step complete thread " + main);
             Target.Expect("breakpoint hit bp" + bp.Number);
+            Assert.True(t.Stopped());
 
             t.Bdm.ContinueExecution(t.Main);
             Assert.Equal(0u, Target.StubExecuteInt3(t.Pid, main, Lea));

@@ -62,7 +62,7 @@ namespace RtBaseDm.Tests
         {
             Assert.Equal(0u, Target.StubRaiseException(t.Pid, 0, 0xC0000005, 1, t.Entry + 5));
             Target.Expect("exception 0xC0000005 flags 1 at 0x" + (t.Entry + 5).ToString("X") + " stage Thrown, Unhandled");
-            Assert.True(t.Process.IsStopped());
+            Assert.True(t.Stopped());
         }
 
         [Theory]

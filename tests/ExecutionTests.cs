@@ -26,7 +26,7 @@ namespace RtBaseDm.Tests
 
             Assert.Equal(0u, Target.StubFinishStep(t.Pid, 0, t.Entry + 1));
             Target.Expect("step complete thread " + t.Main.SystemPart.Id);
-            Assert.True(t.Process.IsStopped());
+            Assert.True(t.Stopped());
 
             t.Bdm.EnableSingleStep(request);
             t.Bdm.ClearSingleStep(request);
@@ -39,6 +39,7 @@ namespace RtBaseDm.Tests
             ulong int3 = t.Entry + 4;
             Assert.Equal(0u, Target.StubExecuteInt3(t.Pid, 0, int3));
             Target.Expect("embedded hit");
+            Assert.True(t.Stopped());
 
             t.Bdm.ContinueExecution(t.Main);
             Assert.False(t.Process.IsStopped());
@@ -76,6 +77,7 @@ namespace RtBaseDm.Tests
         {
             Assert.Equal(0u, Target.StubExecuteInt3(t.Pid, 0, t.Entry + 4));
             Target.Expect("embedded hit");
+            Assert.True(t.Stopped());
 
             t.Bdm.BeginFuncEvalExecution(t.Main, DkmFuncEvalFlags.None);
             Target.Expect("func eval thread " + t.Main.SystemPart.Id);

@@ -46,6 +46,7 @@ namespace RtBaseDm.Tests
             {
                 Assert.Equal(0u, Target.StubExecuteInt3(t.Pid, 0, t.Entry + 4));
                 Target.Expect("embedded hit");
+                Assert.True(t.Stopped());
                 t.Bdm.Terminate(t.Process, 6);
                 Target.Expect("process unload exit 6");
             }

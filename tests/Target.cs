@@ -65,6 +65,14 @@ namespace RtBaseDm.Tests
             Assert.True(StandInHost.WaitFor("message: " + marker), Log());
         }
 
+        /// <summary>Waits until the host has entered the stopped state, that is until the stopping event is handled.</summary>
+        public bool Stopped()
+        {
+            for (int i = 0; i < 100 && !Process.IsStopped(); i++)
+                System.Threading.Thread.Sleep(50);
+            return Process.IsStopped();
+        }
+
         public static void Expect(string prefix)
         {
             Assert.True(StandInHost.WaitFor(prefix), "no '" + prefix + "' in:\n" + Log());
