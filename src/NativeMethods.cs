@@ -150,7 +150,7 @@ namespace RennoLix.RtBaseDm
         [DllImport(Kernel32)]
         public static extern UInt32 GetCurrentThreadId();
 
-        [DllImport(Kernel32, CharSet = CharSet.Unicode, EntryPoint = "GetVersionExW")]
+        [DllImport(Kernel32, CharSet = CharSet.Unicode, EntryPoint = "GetVersionExW", SetLastError = true)]
         private static extern bool GetVersionEx(ref OSVERSIONINFOEX versionInfo);
 
         [DllImport(Kernel32)]
