@@ -29,11 +29,7 @@ namespace Microsoft.VisualStudio.Debugger
 
         public DkmTransportConnection Connection { get; private set; }
         public string Path { get; private set; }
-        public Guid UniqueId { get; private set; }
-        public DkmStartMethod StartMethod { get; private set; }
         public DkmSystemInformation SystemInformation { get; private set; }
-        public Guid BaseDebugMonitorId { get; private set; }
-        public int ExitCode { get; private set; }
 
         public static DkmProcess Create(DkmTransportConnection Connection, string Path, Guid UniqueId, DkmStartMethod StartMethod,
                                         DkmEngineSettings EngineSettings, DkmDebugLaunchSettings DebugLaunchSettings,
@@ -43,10 +39,7 @@ namespace Microsoft.VisualStudio.Debugger
             DkmProcess process = new DkmProcess();
             process.Connection = Connection;
             process.Path = Path;
-            process.UniqueId = UniqueId;
-            process.StartMethod = StartMethod;
             process.SystemInformation = SystemInformation;
-            process.BaseDebugMonitorId = BaseDebugMonitorId;
             process.SetFirstDataItem(DataItem);
             StandInHost.Add("process create " + Path);
             return process;
@@ -129,7 +122,6 @@ namespace Microsoft.VisualStudio.Debugger
             foreach (DkmRuntimeInstance runtime in runtimes)
                 foreach (DkmModuleInstance module in runtime.GetModuleInstances())
                     module.Unload();
-            this.ExitCode = ExitCode;
             if (MarkUnloaded())
                 StandInHost.Add("process unload exit " + ExitCode);
         }
@@ -256,7 +248,6 @@ namespace Microsoft.VisualStudio.Debugger
         internal readonly List<DkmModuleInstance> Modules = new List<DkmModuleInstance>();
 
         public DkmProcess Process { get; internal set; }
-        public DkmRuntimeInstanceId Id { get; internal set; }
 
         public DkmModuleInstance[] GetModuleInstances()
         {
@@ -284,8 +275,6 @@ namespace Microsoft.VisualStudio.Debugger
         public DkmModuleVersion Version { get; internal set; }
         public DkmSymbolFileId SymbolFileId { get; internal set; }
         public DkmModuleFlags Flags { get; internal set; }
-        public uint LoadOrder { get; internal set; }
-        public ulong TimeDateStamp { get; internal set; }
 
         public void OnSymbolsLoaded(DkmModule Module, bool IsReload)
         {
@@ -301,23 +290,10 @@ namespace Microsoft.VisualStudio.Debugger
 
     public class DkmModuleVersion
     {
-        public string FileVersionString { get; private set; }
-        public string CompanyName { get; private set; }
-        public uint FileVersionMS { get; private set; }
-        public uint FileVersionLS { get; private set; }
-        public uint ProductVersionMS { get; private set; }
-        public uint ProductVersionLS { get; private set; }
-        public uint FileFlags { get; private set; }
-
         public static DkmModuleVersion Create(string FileVersionString, string CompanyName, uint FileVersionMS, uint FileVersionLS,
                                               uint ProductVersionMS, uint ProductVersionLS, uint FileFlags)
         {
-            return new DkmModuleVersion
-            {
-                FileVersionString = FileVersionString, CompanyName = CompanyName, FileVersionMS = FileVersionMS,
-                FileVersionLS = FileVersionLS, ProductVersionMS = ProductVersionMS, ProductVersionLS = ProductVersionLS,
-                FileFlags = FileFlags
-            };
+            return new DkmModuleVersion();
         }
     }
 
@@ -342,7 +318,6 @@ namespace Microsoft.VisualStudio.Debugger
         public abstract Tag TagValue { get; }
         public CPUInstruction CPUInstructionPart { get; protected set; }
         public DkmRuntimeInstance RuntimeInstance { get; protected set; }
-        public DkmModuleInstance ModuleInstance { get; protected set; }
     }
 }
 

@@ -182,7 +182,7 @@ namespace Microsoft.VisualStudio.Debugger.Native
     {
         public static DkmNativeRuntimeInstance Create(DkmProcess Process, DkmRuntimeInstanceId Id, DkmDataItem DataItem)
         {
-            DkmNativeRuntimeInstance runtime = new DkmNativeRuntimeInstance { Process = Process, Id = Id };
+            DkmNativeRuntimeInstance runtime = new DkmNativeRuntimeInstance { Process = Process };
             runtime.SetFirstDataItem(DataItem);
             lock (Process.RuntimeInstances) { Process.RuntimeInstances.Add(runtime); }
             return runtime;
@@ -212,8 +212,8 @@ namespace Microsoft.VisualStudio.Debugger.Native
         {
             DkmNativeModuleInstance module = new DkmNativeModuleInstance
             {
-                Name = Name, FullName = FullName, TimeDateStamp = TimeDateStamp, Version = Version, SymbolFileId = SymbolFileId,
-                Flags = Flags, LoadOrder = LoadOrder, RuntimeInstance = RuntimeInstance, BaseAddress = BaseAddress, Size = Size
+                Name = Name, FullName = FullName, Version = Version, SymbolFileId = SymbolFileId,
+                Flags = Flags, RuntimeInstance = RuntimeInstance, BaseAddress = BaseAddress, Size = Size
             };
             module.SetFirstDataItem(DataItem);
             lock (RuntimeInstance.Modules) { RuntimeInstance.Modules.Add(module); }
@@ -236,7 +236,7 @@ namespace Microsoft.VisualStudio.Debugger.Native
         {
             return new DkmNativeInstructionAddress
             {
-                RuntimeInstance = RuntimeInstance, ModuleInstance = ModuleInstance, CPUInstructionPart = CPUInstruction
+                RuntimeInstance = RuntimeInstance, CPUInstructionPart = CPUInstruction
             };
         }
     }
@@ -358,18 +358,16 @@ namespace Microsoft.VisualStudio.Debugger.Symbols
 
     public abstract class DkmSymbolFileId
     {
-        public Guid SymbolProviderId { get; protected set; }
     }
 
     public class DkmPdbFileId : DkmSymbolFileId
     {
         public Guid PdbId { get; private set; }
         public uint Age { get; private set; }
-        public string PdbName { get; private set; }
 
         public static DkmPdbFileId Create(Guid SymbolProviderId, Guid PdbId, uint Age, string PdbName)
         {
-            return new DkmPdbFileId { SymbolProviderId = SymbolProviderId, PdbId = PdbId, Age = Age, PdbName = PdbName };
+            return new DkmPdbFileId { PdbId = PdbId, Age = Age };
         }
     }
 
