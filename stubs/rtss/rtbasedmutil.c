@@ -5,7 +5,9 @@
  * through which tests make a process do what a real target would. Status codes, event numbers and layouts match
  * NativeMethods and RtxConfigData. Not shipped; it runs the component where the subsystem does not exist.
  */
+#if defined(__x86_64__) || defined(__i386__)
 #include <cpuid.h>
+#endif
 #include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -552,10 +554,12 @@ EXPORT uint32_t UtilResume(int32_t key, uintptr_t hThread, uint32_t *previousCou
 
 EXPORT uint32_t UtilGetRtssCpuFeatures(uint32_t *features)
 {
-    unsigned a, b, c, d;
     *features = 0;
+#if defined(__x86_64__) || defined(__i386__)
+    unsigned a, b, c, d;
     if (__get_cpuid(1, &a, &b, &c, &d) && (c & bit_AVX)) *features |= 0x1;
     if (__get_cpuid_count(7, 0, &a, &b, &c, &d) && (b & bit_AVX2)) *features |= 0x2;
+#endif
     return UTIL_SUCCESS;
 }
 

@@ -1,9 +1,11 @@
 /*
  * Stand-in for the four kernel32.dll functions the component imports (built as libkernel32.so; RtBaseDm.dll.config
  * maps kernel32.dll to it). It describes the only machine the subsystem runs on: x64 Windows 10, with the calling
- * thread's real id and the processor features this machine reports. Not shipped.
+ * thread's real id and the processor features this machine reports (none where it is not x86). Not shipped.
  */
+#if defined(__x86_64__) || defined(__i386__)
 #include <cpuid.h>
+#endif
 #include <stdint.h>
 #include <string.h>
 #include <sys/syscall.h>
@@ -49,6 +51,7 @@ EXPORT int GetVersionExW(OSVERSIONINFOEXW *info)
 /* PF_MMX_INSTRUCTIONS_AVAILABLE 3, PF_XMMI 6, PF_3DNOW 7, PF_XMMI64 10, PF_XSAVE_ENABLED 17 */
 EXPORT int IsProcessorFeaturePresent(uint32_t feature)
 {
+#if defined(__x86_64__) || defined(__i386__)
     unsigned a = 0, b = 0, c = 0, d = 0;
     switch (feature) {
     case 3: return __get_cpuid(1, &a, &b, &c, &d) && (d & bit_MMX);
@@ -58,6 +61,10 @@ EXPORT int IsProcessorFeaturePresent(uint32_t feature)
     case 17: return __get_cpuid(1, &a, &b, &c, &d) && (c & bit_OSXSAVE);
     default: return 0;
     }
+#else
+    (void)feature;
+    return 0;
+#endif
 }
 
 EXPORT void GetNativeSystemInfo(SYSTEM_INFO *info)
