@@ -204,13 +204,15 @@ namespace RennoLix.RtBaseDm
                 // The terminator is included in the result. For example, "ab\0" gives eos 2 and
                 // returns 3 bytes.
                 uint returnSize = eos + 1;
-                // When eos is 0, newer API versions get every byte read, and older ones get null,
-                // which the debugger shows as an empty string.
+                // When eos is 0, newer API versions get every byte read if no terminator was
+                // found, or the terminator alone, and older ones get null, which the debugger
+                // shows as an empty string.
                 if (eos == 0)
                 {
                     if (DkmComponentManager.IsApiVersionSupported(DkmApiVersion.VS15RTM))
                     {
-                        returnSize = bytesRead;
+                        if (buffer[0] != (byte)0)
+                            returnSize = bytesRead;
                     }
                     else
                     {
@@ -247,7 +249,8 @@ namespace RennoLix.RtBaseDm
                 {
                     if (DkmComponentManager.IsApiVersionSupported(DkmApiVersion.VS15RTM))
                     {
-                        returnSize = bytes * 2;
+                        if ((bytes == 0) || (memory[0] != (ushort)0))
+                            returnSize = bytes * 2;
                     }
                     else
                     {
@@ -597,8 +600,10 @@ namespace RennoLix.RtBaseDm
                                                                DkmRuntimeInstructionBreakpoint instrBpObj)
         {
             RtxProcessDataItem processDataItem = RtxProcessDataItem.GetInstance(processObject);
-            // BreakpointMutex is taken before the write lock. The callees take the same mutex
-            // again, which works because a Mutex can be re-entered by its owning thread.
+            // The write lock is taken before BreakpointMutex, in the order the event thread takes
+            // them. The callees take the same mutex again, which works because a Mutex can be
+            // re-entered by its owning thread.
+            processDataItem.AcquireLock(LockType.Write);
             processDataItem.BreakpointMutex.WaitOne();
 
             try
@@ -618,19 +623,7 @@ namespace RennoLix.RtBaseDm
                 {
                     case DkmInstructionAddress.Tag.NativeAddress:
                     case DkmInstructionAddress.Tag.ClrAddress:
-                        processDataItem.AcquireLock(LockType.Write);
-                        try
-                        {
-                            deleteInstructionBreakpoint(processDataItem, instrBpObj, instructionPointer);
-                        }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
-                        finally
-                        {
-                            processDataItem.ReleaseLock(LockType.Write);
-                        }
+                        deleteInstructionBreakpoint(processDataItem, instrBpObj, instructionPointer);
 
                         // The breakpoint is only marked disabled, not removed. Enabling it again
                         // then clears the mark instead of creating a second data item.
@@ -651,6 +644,7 @@ namespace RennoLix.RtBaseDm
             finally
             {
                 processDataItem.BreakpointMutex.ReleaseMutex();
+                processDataItem.ReleaseLock(LockType.Write);
             }
         }
 
@@ -1516,8 +1510,8 @@ namespace RennoLix.RtBaseDm
 
             try
             {
-                // With showInternal the total count is used. A count above the debugger's own
-                // suspensions is then reported as that excess, whether or not showInternal is set.
+                // With showInternal the total count is used. Without it, a count above the
+                // debugger's own suspensions is reported as that excess.
                 if (showInternal)
                 {
                     Count = threadDataItem.SuspensionCount;
@@ -1525,7 +1519,7 @@ namespace RennoLix.RtBaseDm
 
                 // Without showInternal, and with no excess over the debugger's count, the result
                 // is 0.
-                if (threadDataItem.SuspensionCount > threadDataItem.DebuggerSuspensionCount)
+                else if (threadDataItem.SuspensionCount > threadDataItem.DebuggerSuspensionCount)
                 {
                     Count = threadDataItem.SuspensionCount - threadDataItem.DebuggerSuspensionCount;
                 }
@@ -1610,8 +1604,10 @@ namespace RennoLix.RtBaseDm
 
         private static bool IsSubsystemStarted()
         {
-            ServiceController ctlService = new ServiceController("RTX64Server");
-            return (ServiceControllerStatus.Running == ctlService.Status);
+            using (ServiceController ctlService = new ServiceController("RTX64Server"))
+            {
+                return (ServiceControllerStatus.Running == ctlService.Status);
+            }
         }
 
         private static bool HasSubsysStartPermissions()
@@ -2648,8 +2644,9 @@ namespace RennoLix.RtBaseDm
             // process is terminated directly.
             if (terminateanddetachWorkItem.Process.IsStopped())
             {
-                // Remove all breakpoints
-                for (int i = 0; i < processDataItem.ThreadSafeInstructionDataCount(); ++i)
+                // Remove all breakpoints, from the last entry down, since each one is removed as
+                // it is restored
+                for (int i = processDataItem.ThreadSafeInstructionDataCount() - 1; i >= 0; --i)
                 {
                     KeyValuePair<UInt64, InstructionData> pairKVP = processDataItem.ThreadSafeGetElementAtInstructionData(i);
 

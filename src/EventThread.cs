@@ -34,9 +34,11 @@ namespace RennoLix.RtBaseDm
             }
             catch (Exception)
             {
-                // A failed resume ends this thread after reporting it; the loop below never
-                // starts.
+                // A failed resume ends this thread after reporting it, uninitializing it and
+                // unloading the utility; the loop below never starts.
                 BdmInterfaces.RtxDisplayErrorMessageBox(eventThreadStartData.Request.Connection, null, "The RennoLix Real-time debugger was unable to debug a process. Debugging will be aborted.", 31);
+                DkmComponentManager.UninitializeThread(RtxConfigData.RtComponentIdGuid);
+                BdmInterfaces.DebuggerUtilUnload(false);
                 return;
             }
             finally
@@ -357,10 +359,10 @@ namespace RennoLix.RtBaseDm
 
             string LogMessage = null;
             if (0 == isWide) {
-                // The whole buffer is decoded even when bytesRead is smaller than its length.
-                LogMessage = System.Text.Encoding.UTF8.GetString(temp);
+                // Only the bytes read are decoded, even when bytesRead is smaller than the buffer.
+                LogMessage = System.Text.Encoding.UTF8.GetString(temp, 0, (int)bytesRead);
             } else {
-                LogMessage = System.Text.Encoding.Unicode.GetString(temp);
+                LogMessage = System.Text.Encoding.Unicode.GetString(temp, 0, (int)bytesRead);
             } // if (bIsWide)
 
             DkmUserMessage userMessage = DkmUserMessage.Create(process.Connection, process, DkmUserMessageOutputKind.UnfilteredOutputWindowMessage, LogMessage, 0, 0);

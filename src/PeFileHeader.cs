@@ -551,7 +551,15 @@ namespace RennoLix.RtBaseDm
             // The buffer is sized for the larger 64-bit NT header and reused for the 32-bit parse.
             // A 32-bit image therefore needs the extra bytes after its header to be readable too.
             Byte[] buf64 = new Byte[IMAGE_NT_HEADERS64_SIZE];
-            ReadPeFileHeader(InstanceKey, hProcess, newHeaderLocation, buf64);
+            try
+            {
+                ReadPeFileHeader(InstanceKey, hProcess, newHeaderLocation, buf64);
+            }
+            catch
+            {
+                pinned_buffer.Free();
+                throw;
+            }
 
             // attempt to parse 64-bit
 
@@ -566,6 +574,7 @@ namespace RennoLix.RtBaseDm
                 if (newHeader64.FileHeader.Machine != IMAGE_FILE_MACHINE_AMD64)
                 {
                     pinned_buffer.Free();
+                    pinned_buffer64.Free();
                     throw new ApplicationException("RTSS Debugger: ParsePeFileHeader: Invalid PE file header");
                 }
 
@@ -588,12 +597,14 @@ namespace RennoLix.RtBaseDm
                 if ((newHeader32.Signature != IMAGE_NT_SIGNATURE) || (newHeader32.OptionalHeader.Magic != IMAGE_NT_OPTIONAL_HDR32_MAGIC))
                 {
                     pinned_buffer.Free();
+                    pinned_buffer64.Free();
                     throw new ApplicationException("RTSS Debugger: ParsePeFileHeader: Invalid PE file header");
                 }
 
                 if (newHeader32.FileHeader.Machine != IMAGE_FILE_MACHINE_I386)
                 {
                     pinned_buffer.Free();
+                    pinned_buffer64.Free();
                     throw new ApplicationException("RTSS Debugger: ParsePeFileHeader: Invalid PE file header");
                 }
 
@@ -618,6 +629,8 @@ namespace RennoLix.RtBaseDm
             // corrupt. For example, 56 gives 2 entries, and 60 throws.
             if ((debugDir.Size % (UInt32)IMAGE_DEBUG_DIRECTORY_SIZE) != 0)
             {
+                pinned_buffer.Free();
+                pinned_buffer64.Free();
                 throw new ApplicationException("RTSS Debugger: ParsePeFileHeader: Invalid IMAGE_DEBUG_DIRECTORY size");
             }
 

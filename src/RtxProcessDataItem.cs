@@ -17,11 +17,6 @@ namespace RennoLix.RtBaseDm
     {
         // Synchonization
         private ReaderWriterLockSlim m_rwlock;
-        /// <summary>
-        /// Zero means no owner; the last thread to acquire the lock sets this and it is cleared on
-        /// release.
-        /// </summary>
-        private UInt32 m_lockOwnerThreadId;
 
         // Async Break
         private Timer m_asyncBreakTimer;
@@ -297,17 +292,10 @@ namespace RennoLix.RtBaseDm
                 m_rwlock.EnterWriteLock();
             else
                 m_rwlock.EnterUpgradeableReadLock();
-
-            // Only one owner id is kept, so with several readers it names the last one to enter.
-            m_lockOwnerThreadId = NativeMethods.GetCurrentThreadId();
         }
 
         public void ReleaseLock(LockType type)
         {
-            // The owner is cleared before the release, so IsLockOwner is already false while the
-            // exit runs.
-            m_lockOwnerThreadId = 0x0;
-
             if (type == LockType.Read)
                 m_rwlock.ExitReadLock();
             else if (type == LockType.Write)
@@ -317,32 +305,26 @@ namespace RennoLix.RtBaseDm
         }
 
         /// <summary>
-        /// False when no owner is recorded or the recorded owner is a different thread.
+        /// True when the calling thread holds the lock in any mode; the lock keeps this per
+        /// thread, so each of several readers is an owner.
         /// </summary>
         public bool IsLockOwner()
         {
-            if (0x0 == m_lockOwnerThreadId)
-                return false;
-
-            if (m_lockOwnerThreadId != NativeMethods.GetCurrentThreadId())
-                return false;
-
-            return true;
+            return m_rwlock.IsReadLockHeld || m_rwlock.IsWriteLockHeld || m_rwlock.IsUpgradeableReadLockHeld;
         }
 
         /// <summary>
-        /// Handles are closed first, outside the lock; the fields are zeroed afterwards under the
-        /// write lock.
+        /// Handles are closed and the fields zeroed under the write lock, so no holder of the lock
+        /// uses a handle closed underneath it.
         /// </summary>
         public void Invalidate()
         {
-            NativeMethods.UtilCloseHandle(InstanceKey, hProcess);
-            NativeMethods.UtilCloseHandle(InstanceKey, hThreadMain);
-
             AcquireLock(LockType.Write);
 
             try
             {
+                NativeMethods.UtilCloseHandle(InstanceKey, hProcess);
+                NativeMethods.UtilCloseHandle(InstanceKey, hThreadMain);
                 hProcess = (UIntPtr)0x0;
                 hThreadMain = (UIntPtr)0x0;
                 ProcessId = 0x0;
@@ -360,19 +342,26 @@ namespace RennoLix.RtBaseDm
         }
 
         /// <summary>
-        /// Two separate lock holds; if the entry is removed between them, the read throws instead
-        /// of returning false.
+        /// The check and the read are made under one hold of BreakpointMutex, so an entry seen
+        /// here cannot be removed before it is read.
         /// </summary>
         public bool GetInstructionData (UInt64 instructionPointer, ref InstructionData instrData)
         {
-            
-            if (ThreadSafeInstructionDictContains(instructionPointer))
+            BreakpointMutex.WaitOne();
+            try
             {
-                 instrData = ThreadSafeGetInstructionData(instructionPointer);
-                return true;
+                if (ThreadSafeInstructionDictContains(instructionPointer))
+                {
+                    instrData = ThreadSafeGetInstructionData(instructionPointer);
+                    return true;
+                }
+                return false;
             }
-            return false;
+            finally
+            {
+                BreakpointMutex.ReleaseMutex();
             }
+        }
 
 
         // Async Break Handling Emulation

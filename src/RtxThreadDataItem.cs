@@ -18,7 +18,6 @@ namespace RennoLix.RtBaseDm
     {
         // Synchonization
         private ReaderWriterLockSlim m_rwlock;
-        private UInt32 m_lockOwnerThreadId;
 
         public RtxThreadDataItem(
             BdmProcessContext bdmProcess,
@@ -122,14 +121,10 @@ namespace RennoLix.RtBaseDm
                 m_rwlock.EnterWriteLock();
             else
                 m_rwlock.EnterUpgradeableReadLock();
-
-            m_lockOwnerThreadId = NativeMethods.GetCurrentThreadId();
         }
 
         public void ReleaseLock(LockType type)
         {
-            m_lockOwnerThreadId = 0x0;
-
             if (type == LockType.Read)
                 m_rwlock.ExitReadLock();
             else if (type == LockType.Write)
@@ -138,15 +133,13 @@ namespace RennoLix.RtBaseDm
                 m_rwlock.ExitUpgradeableReadLock();
         }
 
+        /// <summary>
+        /// True when the calling thread holds the lock in any mode; the lock keeps this per
+        /// thread, so each of several readers is an owner.
+        /// </summary>
         public bool IsLockOwner()
         {
-            if (0x0 == m_lockOwnerThreadId)
-                return false;
-
-            if (m_lockOwnerThreadId != NativeMethods.GetCurrentThreadId())
-                return false;
-
-            return true;
+            return m_rwlock.IsReadLockHeld || m_rwlock.IsWriteLockHeld || m_rwlock.IsUpgradeableReadLockHeld;
         }
 
         /// <summary>
@@ -279,17 +272,16 @@ namespace RennoLix.RtBaseDm
         }
 
         /// <summary>
-        /// The handle is closed outside the lock; the zeroed id and handle then mark the thread as
-        /// invalid.
+        /// The handle is closed under the write lock, so SuspendThread and ResumeThread never use
+        /// it closed; the zeroed id and handle then mark the thread as invalid.
         /// </summary>
         public void Invalidate()
         {
-            NativeMethods.UtilCloseHandle(BdmProcess.InstanceKey, hThread);
-
             AcquireLock(LockType.Write);
 
             try
             {
+                NativeMethods.UtilCloseHandle(BdmProcess.InstanceKey, hThread);
                 hThread = (UIntPtr)0x0;
                 ThreadId = 0x0;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using RennoLix.RtBaseDm;
 using Microsoft.VisualStudio.Debugger;
 using Microsoft.VisualStudio.Debugger.Stepping;
@@ -45,6 +46,28 @@ namespace RtBaseDm.Tests
             t.Bdm.DisableRuntimeBreakpoint(first);
             Assert.Equal(Int3, t.ByteAt(Lea));
             t.Bdm.DisableRuntimeBreakpoint(second);
+            Assert.Equal(0x48, t.ByteAt(Lea));
+        }
+
+        [Fact]
+        public void DisableWhileAHitAtItsAddressIsHandledDoesNotDeadlock()
+        {
+            var bp = t.Breakpoint(Lea);
+            t.Bdm.EnableRuntimeBreakpoint(bp);
+            var item = RtxProcessDataItem.GetInstance(t.Process);
+            var data = new InstructionData();
+
+            // The event thread handles a hit under the write lock and then reads the address's data.
+            item.AcquireLock(LockType.Write);
+            var disable = new Thread(() => t.Bdm.DisableRuntimeBreakpoint(bp)) { IsBackground = true };
+            var reader = new Thread(() => item.GetInstructionData(Lea, ref data)) { IsBackground = true };
+            disable.Start();
+            Thread.Sleep(200);
+            reader.Start();
+            bool read = reader.Join(5000);
+            item.ReleaseLock(LockType.Write);
+            Assert.True(read);
+            Assert.True(disable.Join(5000));
             Assert.Equal(0x48, t.ByteAt(Lea));
         }
 

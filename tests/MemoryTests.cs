@@ -52,7 +52,7 @@ namespace RtBaseDm.Tests
         // The string in memory, the maximum characters, what comes back.
         [Theory]
         [InlineData("ab\0cd", 5, "ab\0")]          // cut at the terminator, which is kept
-        [InlineData("\0bcd", 4, "\0bcd")]          // terminator first: every byte read
+        [InlineData("\0bcd", 4, "\0")]            // terminator first: the empty string
         [InlineData("abcdefgh", 4, "abcd")]        // no terminator: the maximum
         public void StringsAreCutAtTheTerminatorOrTheMaximum(string text, int max, string expected)
         {

@@ -1,4 +1,5 @@
 using System;
+using RennoLix.RtBaseDm;
 using Xunit;
 
 namespace RtBaseDm.Tests
@@ -62,6 +63,23 @@ namespace RtBaseDm.Tests
                 t.Bdm.Terminate(t.Process, 9);
                 Target.Expect("process unload exit 0");
                 Assert.Equal(1, Target.Count("process unload"));
+            }
+        }
+
+        [Fact]
+        public void StoppedProcessInItsExitHandlerHasEveryBreakpointRemoved()
+        {
+            using (Target t = Target.Start())
+            {
+                t.Bdm.EnableRuntimeBreakpoint(t.Breakpoint(t.Entry));
+                t.Bdm.EnableRuntimeBreakpoint(t.Breakpoint(t.Entry + 5));
+                var item = RtxProcessDataItem.GetInstance(t.Process);
+                Assert.Equal(0u, Target.StubExecuteInt3(t.Pid, 0, t.Entry + 4));
+                Assert.True(t.Stopped());
+                Assert.Equal(0u, Target.StubEnterExitHandler(t.Pid));
+                t.Bdm.Terminate(t.Process, 9);
+                Target.Expect("process unload exit 0");
+                Assert.Equal(0, item.ThreadSafeInstructionDataCount());
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using RennoLix.RtBaseDm;
 using Xunit;
 
@@ -46,12 +47,35 @@ namespace RtBaseDm.Tests
             Assert.Equal(2u, item.ActualSuspensionCount);
             Assert.Equal(1u, t.Bdm.GetDebuggerSuspensionCount(t.Main));
             Assert.Equal(1u, t.Bdm.GetSuspensionCount(t.Main, false));
-            Assert.Equal(1u, t.Bdm.GetSuspensionCount(t.Main, true));
+            Assert.Equal(2u, t.Bdm.GetSuspensionCount(t.Main, true));
 
             Assert.Equal(1u, t.Bdm.Resume(t.Main, true));
             Assert.Equal(1u, t.Bdm.Resume(t.Main, false));
             Assert.Equal(0u, item.ActualSuspensionCount);
             Assert.Equal(0u, t.Bdm.GetSuspensionCount(t.Main, true));
+        }
+
+        [Fact]
+        public void AReaderStillHoldingALockOwnsItWhenAnotherReaderLeaves()
+        {
+            var thread = RtxThreadDataItem.GetInstance(t.Main);
+            var process = RtxProcessDataItem.GetInstance(t.Process);
+            thread.AcquireLock(LockType.Read);
+            process.AcquireLock(LockType.Read);
+            var other = new Thread(() =>
+            {
+                thread.AcquireLock(LockType.Read);
+                process.AcquireLock(LockType.Read);
+                thread.ReleaseLock(LockType.Read);
+                process.ReleaseLock(LockType.Read);
+            });
+            other.Start();
+            other.Join();
+            bool owners = thread.IsLockOwner() && process.IsLockOwner();
+            thread.ReleaseLock(LockType.Read);
+            process.ReleaseLock(LockType.Read);
+            Assert.True(owners);
+            Assert.False(thread.IsLockOwner() || process.IsLockOwner());
         }
 
         [Fact]
