@@ -56,7 +56,7 @@ namespace RennoLix.RtBaseDm
         private const int FuncEvalWorkItemTimeOut = 5000;  // milliseconds
         private const int ContinueExecutionWorkItemTimeOut = 5000;  // milliseconds
         private const int SymbolLoadMillisecondsTimeout = 5000;
-        private const int TeminateMillisecondsTimeout = 5000;
+        private const int TerminateMillisecondsTimeout = 5000;
         private const int StartThreadMillisecondsTimeout = 30000;
         private const int DetachMilliSecondsTimeout = 1000;
         private const int MaxEnumeratedProcesses = 1000;
@@ -785,15 +785,15 @@ namespace RennoLix.RtBaseDm
                     {
                         // The current byte is read first so that it can be kept as the original
                         // instruction to restore later.
-                        byte[] buffer1 = new byte[1];
+                        byte[] buffer = new byte[1];
 
                         uint bytesRead = 0;
 
                         uint Status = NativeMethods.UtilReadMemory(processDataItem.InstanceKey,
                                                                    processDataItem.hProcess,
                                                                    instructionPointer,
-                                                                   (uint)buffer1.Length,
-                                                                   buffer1,
+                                                                   (uint)buffer.Length,
+                                                                   buffer,
                                                                    ref bytesRead);
 
                         if (Status != RtxConfigData.UTIL_READ_MEMORY_SUCCESS)
@@ -801,7 +801,7 @@ namespace RennoLix.RtBaseDm
                             throw new DkmException((DkmExceptionCode)E_DKM_MEMORY_ACCESS);
                         }
 
-                        if (bytesRead != buffer1.Length)
+                        if (bytesRead != buffer.Length)
                         {
                             throw new DkmException((DkmExceptionCode)E_DKM_MEMORY_ACCESS);
                         }
@@ -814,7 +814,7 @@ namespace RennoLix.RtBaseDm
                             InstructionData instrData = new InstructionData();
 
                             instrData.bReported = false;
-                            instrData.Instruction = buffer1[0];
+                            instrData.Instruction = buffer[0];
                             instrData.InstructionPointer = instructionPointer;
                             instrData.InstrBpList = new List<DkmRuntimeInstructionBreakpoint>();
                             instrData.InstrBpList.Add(instrBpObj);
@@ -836,7 +836,7 @@ namespace RennoLix.RtBaseDm
 
                         // If the byte is already INT3, because another breakpoint or the program's
                         // own code placed it there, no write is made.
-                        if ((buffer1[0] != RtxConfigData.INT3_INSTRUCTION) &&
+                        if ((buffer[0] != RtxConfigData.INT3_INSTRUCTION) &&
                             (NativeMethods.UtilEnableInstructionBreakpoint(processDataItem.InstanceKey,
                                                                            processDataItem.hProcess,
                                                                            instructionPointer) !=
@@ -1755,16 +1755,16 @@ namespace RennoLix.RtBaseDm
             eventThreadCreateProcess(startData, bdmProcess);
             bdmProcess.FileHeader = new PeFileHeader(bdmProcess.InstanceKey, bdmProcess.hProcess, bdmProcess.BaseAddress);
 
-            var OSVERSIONINFOEX = NativeMethods.GetVersionInfoExHelper();
+            var osVersionInfo = NativeMethods.GetVersionInfoExHelper();
 
             // The OS version is packed one byte per field. For example, platform 2, major 10,
             // minor 0 and service pack 0 give 0x020A0000. Each field is truncated to its low byte.
-            int osVersion = (byte)OSVERSIONINFOEX.dwPlatformId << 24 |
-                            (byte)OSVERSIONINFOEX.dwMajorVersion << 16 |
-                            (byte)OSVERSIONINFOEX.dwMinorVersion << 8 |
-                            (byte)OSVERSIONINFOEX.wServicePackMajor;
+            int osVersion = (byte)osVersionInfo.dwPlatformId << 24 |
+                            (byte)osVersionInfo.dwMajorVersion << 16 |
+                            (byte)osVersionInfo.dwMinorVersion << 8 |
+                            (byte)osVersionInfo.wServicePackMajor;
 
-            ushort suiteMask = OSVERSIONINFOEX.wSuiteMask;
+            ushort suiteMask = osVersionInfo.wSuiteMask;
 
             DkmProcessorArchitecture arch = bdmProcess.FileHeader.ProcessorArchitecture;
             // Only images built for the host architecture are debugged.
@@ -2484,7 +2484,7 @@ namespace RennoLix.RtBaseDm
                 TerminateAndDetachWorkItem terminateanddetachWorkItem = new TerminateAndDetachWorkItem(processObject, exitCode);
                 processDataItem.BdmProcess.InsertQueue(terminateanddetachWorkItem);
 
-                bool timedOut = !terminateanddetachWorkItem.WaitHandle.WaitOne(TeminateMillisecondsTimeout);
+                bool timedOut = !terminateanddetachWorkItem.WaitHandle.WaitOne(TerminateMillisecondsTimeout);
                 if (timedOut)
                 {
                     throw new ApplicationException("RTSS Debugger: Terminate and Detach process timeout");
@@ -2496,7 +2496,7 @@ namespace RennoLix.RtBaseDm
             TerminateWorkItem terminateWorkItem = new TerminateWorkItem(processObject, exitCode);
             processDataItem.BdmProcess.InsertQueue(terminateWorkItem);
 
-            bool timedOut2 = !terminateWorkItem.WaitHandle.WaitOne(TeminateMillisecondsTimeout);
+            bool timedOut2 = !terminateWorkItem.WaitHandle.WaitOne(TerminateMillisecondsTimeout);
             if (timedOut2)
             {
                 throw new ApplicationException("RTSS Debugger: Terminate process timeout");
