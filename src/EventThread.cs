@@ -54,7 +54,7 @@ namespace RennoLix.RtBaseDm
             // The process start event has to be continued once before any further debug events can
             // arrive from the target.
             int status = (int)NativeMethods.UtilContinueDebugEvent(processContext.InstanceKey, processContext.ProcessId, processContext.ThreadIdMain, (uint)NativeMethods.UTIL_EVENT.UTIL_EVENT_PROCESS_START);
-            if (status != 0)
+            if (status != RtxConfigData.UTIL_CONTINUE_DEBUG_EVENT_SUCCESS)
             {
                 throw new Win32Exception(status, "RTSS Debugger: EventThreadMain: UtilContinueDebugEvent failed");
             }
@@ -252,7 +252,7 @@ namespace RennoLix.RtBaseDm
 
                     // This is essentially a replacement for performing UtilContinueDebugEvent().
                     status = (int)NativeMethods.UtilContinueDebugEvent(bdmProcess.InstanceKey, utilDebugEvent.processId, utilDebugEvent.threadId, utilDebugEvent.continueStatus);
-                    if (status != 0)
+                    if (status != RtxConfigData.UTIL_CONTINUE_DEBUG_EVENT_SUCCESS)
                     {
                         throw new Win32Exception(status, "RTSS Debugger: processDebugEvent: UtilContinueDebugEvent failed");
                     }
@@ -295,7 +295,7 @@ namespace RennoLix.RtBaseDm
 
                     // This is essentially a replacement for performing UtilContinueDebugEvent().
                     status = (int)NativeMethods.UtilContinueDebugEvent(bdmProcess.InstanceKey, utilDebugEvent.processId, utilDebugEvent.threadId, utilDebugEvent.continueStatus);
-                    if (status != 0)
+                    if (status != RtxConfigData.UTIL_CONTINUE_DEBUG_EVENT_SUCCESS)
                     {
                         throw new Win32Exception(status, "RTSS Debugger: processDebugEvent: UtilContinueDebugEvent failed");
                     }
@@ -311,7 +311,7 @@ namespace RennoLix.RtBaseDm
 
                     // This is essentially a replacement for performing UtilContinueDebugEvent().
                     status = (int)NativeMethods.UtilContinueDebugEvent(bdmProcess.InstanceKey, utilDebugEvent.processId, utilDebugEvent.threadId, utilDebugEvent.continueStatus);
-                    if (status != 0)
+                    if (status != RtxConfigData.UTIL_CONTINUE_DEBUG_EVENT_SUCCESS)
                     {
                         throw new Win32Exception(status, "RTSS Debugger: processDebugEvent: UtilContinueDebugEvent failed");
                     }
@@ -346,7 +346,7 @@ namespace RennoLix.RtBaseDm
             uint bytesRead = 0;
             // A failed read or a read of zero bytes drops the message without raising an error, so
             // one bad debug string cannot end the event loop.
-            if (0 != NativeMethods.UtilReadMemory(
+            if (RtxConfigData.UTIL_READ_MEMORY_SUCCESS != NativeMethods.UtilReadMemory(
                 bdmProcess.InstanceKey,
                 processDataItem.hProcess,
                 utilDebugEvent.address,

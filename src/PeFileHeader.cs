@@ -303,7 +303,7 @@ namespace RennoLix.RtBaseDm
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct IMAGE_SECTION_HEADER
         {
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = IMAGE_SIZEOF_SHORT_NAME)]
             public readonly Byte[] Name;
             /// <summary>
             /// This field sits in the slot of VirtualSize. It is never read, but its 4 bytes keep
@@ -349,7 +349,7 @@ namespace RennoLix.RtBaseDm
             public readonly Guid Mvid;              // GUID, unique identifier for the binary and its debug file.
             public readonly UInt32 Age;             // an increasing value to indicate updates to the PDB.
             // incremented each time the .pdb file is changed      
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 260)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = MAX_PATH)]
             public readonly Byte[] szUTF8PdbFileName;         // File name of the PDB file, UTF-8 null terminated
         }
 
@@ -655,7 +655,7 @@ namespace RennoLix.RtBaseDm
                 Byte[] name = new Byte[IMAGE_SIZEOF_SHORT_NAME];
                 // Bytes 1 to 5 must spell "rdata". Other bytes are copied into name but not
                 // compared, so ".rdata1" or "xrdata" also match.
-                for (int z = 0; z < 8; z++)
+                for (int z = 0; z < IMAGE_SIZEOF_SHORT_NAME; z++)
                 {
                     name[z] = section.Name[z];
                     if ((z == 1) && (section.Name[z] != (Byte)'r'))
@@ -775,7 +775,7 @@ namespace RennoLix.RtBaseDm
             UInt32 bytesRead = 0;
 
             var result = NativeMethods.UtilReadMemory(InstanceKey, hProcess, address, (UInt32)buffer.Length, buffer, ref bytesRead);
-            if (result != 0)
+            if (result != RtxConfigData.UTIL_READ_MEMORY_SUCCESS)
             {
                 throw new Win32Exception((Int32)result, "RTSS Debugger: ReadPeFileHeader: UtilReadMemory failed");
             }

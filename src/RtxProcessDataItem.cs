@@ -325,8 +325,8 @@ namespace RennoLix.RtBaseDm
             {
                 NativeMethods.UtilCloseHandle(InstanceKey, hProcess);
                 NativeMethods.UtilCloseHandle(InstanceKey, hThreadMain);
-                hProcess = (UIntPtr)0x0;
-                hThreadMain = (UIntPtr)0x0;
+                hProcess = UIntPtr.Zero;
+                hThreadMain = UIntPtr.Zero;
                 ProcessId = 0x0;
                 ThreadIdMain = 0x0;
             }

@@ -282,7 +282,7 @@ namespace RennoLix.RtBaseDm
             try
             {
                 NativeMethods.UtilCloseHandle(BdmProcess.InstanceKey, hThread);
-                hThread = (UIntPtr)0x0;
+                hThread = UIntPtr.Zero;
                 ThreadId = 0x0;
             }
             catch (Exception e)
