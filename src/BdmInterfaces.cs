@@ -187,7 +187,7 @@ namespace RennoLix.RtBaseDm
                 uint eos = 0;
                 for (i = 0; i < bytesRead; i++)
                 {
-                    if (buffer[i] == (byte)0)
+                    if (buffer[i] == 0)
                     {
                         eos = i;
                         break;
@@ -211,7 +211,7 @@ namespace RennoLix.RtBaseDm
                 {
                     if (DkmComponentManager.IsApiVersionSupported(DkmApiVersion.VS15RTM))
                     {
-                        if (buffer[0] != (byte)0)
+                        if (buffer[0] != 0)
                             returnSize = bytesRead;
                     }
                     else
@@ -235,7 +235,7 @@ namespace RennoLix.RtBaseDm
                 uint eos = 0;
                 for (i = 0; i < bytes; i++)
                 {
-                    if (memory[i] == (ushort)0)
+                    if (memory[i] == 0)
                     {
                         eos = i;
                         break;
@@ -249,7 +249,7 @@ namespace RennoLix.RtBaseDm
                 {
                     if (DkmComponentManager.IsApiVersionSupported(DkmApiVersion.VS15RTM))
                     {
-                        if ((bytes == 0) || (memory[0] != (ushort)0))
+                        if ((bytes == 0) || (memory[0] != 0))
                             returnSize = bytes * 2;
                     }
                     else
@@ -1033,7 +1033,7 @@ namespace RennoLix.RtBaseDm
             // which continues the debug event when the debugger resumes.
             if (!reported)
             {
-                DkmStoppingEventProcessingNextAction nextAction = stoppingEventComplete(processObject, ref utilDebugEvent);
+                stoppingEventComplete(processObject, ref utilDebugEvent);
                 if (isExecutionThread == 0)
                 {
                     return;
@@ -1352,7 +1352,7 @@ namespace RennoLix.RtBaseDm
 
             DkmExceptionProcessingStage optionFlag = DkmExceptionProcessingStage.Thrown | DkmExceptionProcessingStage.Unhandled;
 
-            DkmWin32ExceptionInformation exceptionObject = DkmWin32ExceptionInformation.Create((DkmRuntimeInstance)runtimeInstance,
+            DkmWin32ExceptionInformation exceptionObject = DkmWin32ExceptionInformation.Create(runtimeInstance,
                                                                                                threadObject,
                                                                                                nativeInstructionAddress,
                                                                                                utilDebugEvent.u32Array[0],
@@ -2139,7 +2139,6 @@ namespace RennoLix.RtBaseDm
             
             if (isUnicode)
             {
-                i = 0;
                 // The scan moves two bytes at a time, and i ends at the terminator or at
                 // bytesRead, so the string excludes the terminator.
                 for (i = 0; i < (int)bytesRead; i += 2)
@@ -2154,7 +2153,6 @@ namespace RennoLix.RtBaseDm
             }
             else
             {
-                i = 0;
                 for (i = 0; i < (int)bytesRead; i++)
                 {
                     if (buffer[i] == 0)

@@ -20,7 +20,6 @@ namespace RennoLix.RtBaseDm
         public static void EventThreadMain(Object startDataParam)
         {
             EventThreadStartData eventThreadStartData = startDataParam as EventThreadStartData;
-            Thread eventThreadObject = Thread.CurrentThread;
             
             // Make sure this thread is properly initialized for using DkmXxx() functions.
             DkmComponentManager.InitializeThread(RtxConfigData.RtComponentIdGuid);

@@ -652,12 +652,10 @@ namespace RennoLix.RtBaseDm
             {
                 var section = (IMAGE_SECTION_HEADER)Marshal.PtrToStructure(sectionPtr, typeof(IMAGE_SECTION_HEADER));
                 Boolean match = true;
-                Byte[] name = new Byte[IMAGE_SIZEOF_SHORT_NAME];
-                // Bytes 1 to 5 must spell "rdata". Other bytes are copied into name but not
-                // compared, so ".rdata1" or "xrdata" also match.
+                // Bytes 1 to 5 must spell "rdata". Other bytes are not compared, so ".rdata1" or
+                // "xrdata" also match.
                 for (int z = 0; z < IMAGE_SIZEOF_SHORT_NAME; z++)
                 {
-                    name[z] = section.Name[z];
                     if ((z == 1) && (section.Name[z] != (Byte)'r'))
                     {
                         match = false;
